@@ -108,13 +108,10 @@ public class NugetRepository
     {
         // Handle "PackageName/v1.0.0" or "PackageName/1.0.0"
         var slashIndex = tagName.LastIndexOf('/');
-        // When a slash is present, only the text after the last slash is tested, and that result
-        // is final.
+        // When a slash is present, only the text after the last slash is tested, with or without
+        // its "v" prefix.
         if (slashIndex >= 0)
-        {
-            var afterSlash = tagName[(slashIndex + 1)..];
-            return VersionRegex.IsMatch(afterSlash) ? afterSlash : null;
-        }
+            tagName = tagName[(slashIndex + 1)..];
 
         // Handle "v1.0.0"
         if (tagName.StartsWith('v') && tagName.Length > 1 && char.IsDigit(tagName[1]))
