@@ -28,8 +28,8 @@ public class DotNetCli
 
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("Could not start dotnet");
-        var stdout = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        var stderr = process.StandardError.ReadToEndAsync(CancellationToken.None);
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
 
         try
         {
