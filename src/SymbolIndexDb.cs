@@ -77,6 +77,8 @@ public class SymbolIndexDb
         );
         """;
 
+    private const string DeletePackage = "DELETE FROM packages WHERE package_id = $packageId AND version = $version";
+
     private const string ProjectColumns =
         "id, csproj_path, project_name, assembly_name, package_id, is_library, repository_name";
 
@@ -127,11 +129,8 @@ public class SymbolIndexDb
         using var command = Command(connection,
             "SELECT name, remote_url, disk_path, readme_path FROM repositories WHERE name = $name",
             ("$name", name));
-        using var reader = command.ExecuteReader();
-        if (!reader.Read())
-            return null;
-        return new RepositoryRow(reader.GetString(0), GetNullableString(reader, 1), GetNullableString(reader, 2),
-            GetNullableString(reader, 3));
+        return ReadAll(command, r => new RepositoryRow(r.GetString(0), GetNullableString(r, 1),
+            GetNullableString(r, 2), GetNullableString(r, 3))).FirstOrDefault();
     }
 
     /// <summary>
@@ -144,7 +143,7 @@ public class SymbolIndexDb
         using var connection = Open();
         using var transaction = connection.BeginTransaction();
 
-        Execute(connection, "DELETE FROM packages WHERE package_id = $packageId AND version = $version",
+        Execute(connection, DeletePackage,
             ("$packageId", packageId), ("$version", version));
 
         using var insertPackage = Command(connection, """
@@ -219,7 +218,7 @@ public class SymbolIndexDb
     public void RemovePackage(string packageId, string version)
     {
         using var connection = Open();
-        Execute(connection, "DELETE FROM packages WHERE package_id = $packageId AND version = $version",
+        Execute(connection, DeletePackage,
             ("$packageId", packageId), ("$version", version));
     }
 
