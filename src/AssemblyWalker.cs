@@ -307,7 +307,8 @@ public class AssemblyWalker
 
             if (typeParam.HasReferenceTypeConstraint)
                 paramConstraints.Add("class");
-            if (typeParam.HasValueTypeConstraint)
+            // Roslyn also sets the value-type flag for unmanaged, which already implies struct.
+            if (typeParam.HasValueTypeConstraint && !typeParam.HasUnmanagedTypeConstraint)
                 paramConstraints.Add("struct");
             if (typeParam.HasNotNullConstraint)
                 paramConstraints.Add("notnull");

@@ -489,15 +489,15 @@ public class CSharpIndexingService : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Walks upward from the file's folder to the root, and the first folder with any .csproj wins.
-    /// If that folder has several, GetFiles order decides. Returns null if no folder up to the root
-    /// has one.
+    /// If that folder has several, GetFiles order decides. Folders deleted since the change are
+    /// passed over. Returns null if no folder up to the root has one.
     /// </summary>
     private static string? FindNearestCsproj(string filePath)
     {
         var dir = Path.GetDirectoryName(filePath);
         while (dir != null)
         {
-            var csprojFiles = Directory.GetFiles(dir, "*.csproj");
+            var csprojFiles = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.csproj") : [];
             if (csprojFiles.Length > 0)
                 return csprojFiles[0];
             dir = Path.GetDirectoryName(dir);

@@ -88,7 +88,7 @@ public class NugetUpdateService
         // Element names take the root's namespace, so files with and without an XML namespace both
         // match.
         var ns = root.Name.Namespace;
-        bool modified = false;
+        bool modified = false, centralModified = false;
 
         foreach (var pkgRef in root.Descendants(ns + "PackageReference"))
         {
@@ -114,9 +114,14 @@ public class NugetUpdateService
                     versionElem.Value = newVersion;
                     modified = true;
                 }
+                else if (UpdateCentralPackageVersion(csprojPath, packageName, newVersion))
+                {
+                    // Central Package Management forbids a version on the reference itself.
+                    centralModified = true;
+                }
                 else
                 {
-                    // No version specified (likely Central Package Management) — add Version attribute
+                    // No version specified anywhere — add Version attribute
                     pkgRef.SetAttributeValue("Version", newVersion);
                     modified = true;
                 }
@@ -127,6 +132,35 @@ public class NugetUpdateService
         if (modified)
             doc.Save(csprojPath);
 
-        return modified;
+        return modified || centralModified;
+    }
+
+    /// <summary>
+    /// Sets the version of the package's PackageVersion items in the nearest Directory.Packages.props
+    /// above the project that lists the package, as Central Package Management reads it. Returns
+    /// false when no such file lists it.
+    /// </summary>
+    private static bool UpdateCentralPackageVersion(string csprojPath, string packageName, string newVersion)
+    {
+        for (var dir = Path.GetDirectoryName(Path.GetFullPath(csprojPath)); dir != null; dir = Path.GetDirectoryName(dir))
+        {
+            var propsPath = Path.Combine(dir, "Directory.Packages.props");
+            if (!File.Exists(propsPath))
+                continue;
+
+            var doc = XDocument.Load(propsPath, LoadOptions.PreserveWhitespace);
+            var items = doc.Descendants(doc.Root!.Name.Namespace + "PackageVersion")
+                .Where(item => packageName.Equals(item.Attribute("Include")?.Value ?? item.Attribute("Update")?.Value,
+                    StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (items.Count == 0)
+                continue;
+
+            foreach (var item in items)
+                item.SetAttributeValue("Version", newVersion);
+            doc.Save(propsPath);
+            return true;
+        }
+        return false;
     }
 }

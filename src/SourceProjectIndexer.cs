@@ -104,9 +104,10 @@ public class SourceProjectIndexer
         if (types.Count == 0 && errors.Count > 0)
             return new SourceIndexResult(projectName, version, 0, 0, errors);
 
-        // Clear ALL previous entries for this package across all versions.
-        // Types that no longer exist in the new index would otherwise linger forever.
-        foreach (var oldVersion in existingVersions)
+        // Clear the previous entries for this package's other versions. Types that no longer exist
+        // in the new index would otherwise linger forever. The version being stored is replaced by
+        // IndexPackage in one transaction, so a failed store keeps its previous index.
+        foreach (var oldVersion in existingVersions.Where(v => v != version))
         {
             _logger.LogInformation("Removing previous index for {Package} {Version}", projectName, oldVersion);
             _db.RemovePackage(projectName, oldVersion);
@@ -128,7 +129,8 @@ public class SourceProjectIndexer
             _logger.LogError(ex, "Failed to store source index for {Package}", projectName);
         }
 
-        return new SourceIndexResult(projectName, version, types.Count, memberCount, storeErrors);
+        // Extraction errors that still left types are reported with the store errors.
+        return new SourceIndexResult(projectName, version, types.Count, memberCount, errors.Concat(storeErrors).ToList());
     }
 
     /// <summary>

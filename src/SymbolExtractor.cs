@@ -185,10 +185,19 @@ public class SymbolExtractor
         var references = new List<MetadataReference>();
         if (File.Exists(assemblyPath))
         {
-            // This parse is not wrapped in a try, so a malformed assets file throws out of
-            // ExtractSourceTypes and out of Extract before Extract's own guarded parse runs.
-            var assets = AssetsJsonParser.ParseWithDiagnostics(assemblyPath);
-            foreach (var package in assets.Packages)
+            // A malformed assets file is reported, and the sources are compiled without its
+            // references.
+            AssetsJsonParser.ParseResult? assets = null;
+            try
+            {
+                assets = AssetsJsonParser.ParseWithDiagnostics(assemblyPath);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to parse project.assets.json at {Path}", assemblyPath);
+                errors.Add($"Failed to parse assets.json for source references: {ex.Message}");
+            }
+            foreach (var package in assets?.Packages ?? [])
             {
                 // An unreadable DLL is skipped silently; the compilation proceeds with fewer
                 // references.

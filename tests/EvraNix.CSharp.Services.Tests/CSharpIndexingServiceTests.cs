@@ -86,4 +86,34 @@ public class CSharpIndexingServiceTests
         Assert.False(service.IsWatching);
         Assert.Equal(2, db.ListPackages().Single(p => p.PackageId == "Team.Lib").TypeCount);
     }
+
+    [Fact]
+    public async Task StartWatching_GoesOnAfterAFolderWithQueuedChangesIsDeleted()
+    {
+        using var temp = new TempFolder();
+        temp.WriteProject("Lib", "<PackageId>Team.Lib</PackageId>");
+        var sub = Path.GetDirectoryName(temp.Write("Lib/Sub/Gone.cs", "namespace Lib; public class Gone { }"))!;
+        var db = new SymbolIndexDb(temp.DatabasePath);
+        using var service = new CSharpIndexingService(new ProjectIndexer(db), db, debounceDelay: TimeSpan.FromMilliseconds(300));
+        var deleted = new TaskCompletionSource();
+        var started = new TaskCompletionSource();
+        var release = new ManualResetEventSlim();
+        var second = new TaskCompletionSource();
+        var completed = 0;
+        service.FileChanged += (_, e) => { if (e.ChangeType == WatcherChangeTypes.Deleted) deleted.TrySetResult(); };
+        // Holding the first batch keeps the folder's delete event queued until the folder is gone.
+        service.IndexingBatchStarted += (_, _) => { started.TrySetResult(); release.Wait(); };
+        service.IndexingBatchCompleted += (_, _) => { if (Interlocked.Increment(ref completed) == 2) second.TrySetResult(); };
+
+        service.StartWatching(temp.Root);
+        temp.Write("Lib/Added.cs", "namespace Lib; public class Added { }");
+        await started.Task.WaitAsync(TimeSpan.FromMinutes(1));
+        Directory.Delete(sub, recursive: true);
+        await deleted.Task.WaitAsync(TimeSpan.FromMinutes(1));
+        release.Set();
+
+        await second.Task.WaitAsync(TimeSpan.FromMinutes(1));
+        service.StopWatching();
+        Assert.Equal(2, db.ListPackages().Single(p => p.PackageId == "Team.Lib").TypeCount);
+    }
 }

@@ -16,6 +16,12 @@ public class NugetUpdateServiceTests
             temp.WriteProject("Other", "<PackageId>D</PackageId>"),
             temp.WriteProject("Deleted", "<PackageId>E</PackageId>"),
         };
+        var central = temp.Write("Central/Directory.Packages.props", $"""
+            <Project>
+              <PropertyGroup><ManagePackageVersionsCentrally>true</ManagePackageVersionsCentrally></PropertyGroup>
+              <ItemGroup><PackageVersion Include="{TempFolder.Logging}" Version="{range}" /></ItemGroup>
+            </Project>
+            """);
         var db = new SymbolIndexDb(temp.DatabasePath);
         var indexer = new ProjectIndexer(db);
         foreach (var csproj in projects)
@@ -29,10 +35,12 @@ public class NugetUpdateServiceTests
         Assert.Equal(new[] { $"E: csproj not found at {projects[4]}", "Project id=999 not found" }, result.Errors);
         Assert.Contains($"""Include="{TempFolder.Logging}" Version="{TempFolder.LoggingVersion}" />""", File.ReadAllText(projects[0]));
         Assert.Contains($"<Version>{TempFolder.LoggingVersion}</Version>", File.ReadAllText(projects[1]));
-        Assert.Contains($"""Update="{TempFolder.Logging}" Version="{TempFolder.LoggingVersion}" />""", File.ReadAllText(projects[2]));
+        // Central Package Management forbids a version on the reference, so the central one changes.
+        Assert.Contains($"""Include="{TempFolder.Logging}" Version="{TempFolder.LoggingVersion}" />""", File.ReadAllText(central));
+        Assert.DoesNotContain("Version=", File.ReadAllText(projects[2]));
         Assert.DoesNotContain("Version=", File.ReadAllText(projects[3]));
         // Re-indexing recorded the new version of each rewritten reference.
-        Assert.Equal(Enumerable.Repeat(TempFolder.LoggingVersion, 3),
-            temp.Query("SELECT version FROM project_references"));
+        Assert.Equal(Enumerable.Repeat(TempFolder.LoggingVersion, 2),
+            temp.Query("SELECT version FROM project_references WHERE version IS NOT NULL"));
     }
 }

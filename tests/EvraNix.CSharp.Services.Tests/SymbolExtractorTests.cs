@@ -29,20 +29,27 @@ public class SymbolExtractorTests
     }
 
     [Fact]
-    public void Extract_WalksNoPackagesForAPackableOrUnrestoredProject()
+    public void Extract_WalksNoPackagesForAPackableUnrestoredOrUnreadableProject()
     {
         using var temp = new TempFolder();
         var library = temp.WriteProject("Lib", "<PackageId>Team.Lib</PackageId>", TempFolder.LoggingReference);
         var app = temp.WriteProject("App");
+        var broken = temp.WriteProject("Broken");
+        temp.Write("Broken/obj/project.assets.json", "not json");
 
         var packable = new SymbolExtractor().Extract(library);
         var unrestored = new SymbolExtractor().Extract(app);
+        var unreadable = new SymbolExtractor().Extract(broken);
 
         Assert.Equal((true, "Team.Lib", 1), (packable.IsPackable, packable.PackageId, packable.SourceTypes.Count));
         Assert.Empty(packable.PackageTypes);
         Assert.Empty(packable.Errors);
         Assert.Equal(new[] { "project.assets.json not found (project not restored/built)" }, unrestored.Errors);
         Assert.Single(unrestored.SourceTypes);
+        // A malformed assets file is reported, and the sources are still compiled without its references.
+        Assert.Single(unreadable.SourceTypes);
+        Assert.Equal(new[] { "Failed to parse assets.json for source references", "Failed to parse assets.json" },
+            unreadable.Errors.Select(e => e[..e.IndexOf(':')]));
         Assert.Throws<FileNotFoundException>(() => new SymbolExtractor().Extract(Path.Combine(temp.Root, "none.csproj")));
     }
 }
