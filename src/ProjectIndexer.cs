@@ -53,7 +53,7 @@ public class ProjectIndexer
             return new IndexResult(sourceResult.TypeCount, sourceResult.TypeCount, 0, sourceResult.Errors, null, sourceResult);
         }
 
-        // Phase 2: Resolve project.assets.json (NuGet dependencies)
+        // Resolve project.assets.json (NuGet dependencies)
         // Run dotnet restore if assets.json is missing or stale (older than csproj)
         var projectDir = Path.GetDirectoryName(Path.GetFullPath(csprojPath))!;
         var assetsPath = Path.Combine(projectDir, "obj", "project.assets.json");
@@ -133,7 +133,7 @@ public class ProjectIndexer
         var newlyIndexed = 0;
         var skipped = 0;
 
-        // Phase 3: Walk assemblies for each package
+        // Walk assemblies for each package
         var walker = new AssemblyWalker();
 
         foreach (var package in packages)
@@ -172,7 +172,7 @@ public class ProjectIndexer
             "Indexing complete: {New} new, {Skipped} skipped, {Errors} errors of {Total} packages",
             newlyIndexed, skipped, errors.Count, packages.Count);
 
-        // Phase 4: Track project→package references
+        // Track project→package references
         var directNames = new HashSet<string>(directRefs.Select(r => r.Name), StringComparer.OrdinalIgnoreCase);
 
         // Directness is a case-insensitive name match against the csproj. Versions are not

@@ -41,7 +41,7 @@ public class SymbolExtractor
         var version = csprojVersion ?? "0.0.0";
         var buildErrors = new List<string>();
 
-        // FIRST: Extract source types
+        // Extract source types
         var sourceTypes = ExtractSourceTypes(csprojPath, ref version, buildErrors, ct);
 
         // Packable projects: only source types are returned
