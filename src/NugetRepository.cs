@@ -49,12 +49,12 @@ public class NugetRepository
     private SymbolIndexDb.RepositoryRow? FindRepository(string packageName)
     {
         // Check repository_packages
-        foreach (var (pkgId, repoRel, _) in _db.ListPackages()
+        foreach (var (pkgId, version, _) in _db.ListPackages()
             .Where(p => p.PackageId.Equals(packageName, StringComparison.OrdinalIgnoreCase)).ToList())
         {
             // Matching package entries are tried in order, and the first whose repository has a
             // disk path wins. Otherwise the project table is consulted.
-            var repoName = _db.GetPackageRepository(packageName, repoRel);
+            var repoName = _db.GetPackageRepository(packageName, version);
             if (repoName != null)
             {
                 var repo = _db.GetRepository(repoName);
@@ -92,8 +92,8 @@ public class NugetRepository
             DateTimeOffset? tagDate = null;
             // Annotated tags peel to their commit. The date is the commit author time, not the
             // tagging time, and stays null for tags on non-commit objects.
-            if (tag.PeeledTarget is Commit tc) tagDate = tc.Author.When;
-            else if (tag.Target is Commit delayedC) tagDate = delayedC.Author.When;
+            if (tag.PeeledTarget is Commit peeledCommit) tagDate = peeledCommit.Author.When;
+            else if (tag.Target is Commit targetCommit) tagDate = targetCommit.Author.When;
 
             versions.Add(new NugetVersionInfo(version, tagDate));
         }

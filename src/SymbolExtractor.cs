@@ -152,12 +152,12 @@ public class SymbolExtractor
         List<string> errors,
         CancellationToken ct = default)
     {
-        var (pkgId, ver, asmName) = SourceProjectIndexer.ParseCsproj(csprojPath);
+        var (pkgId, _, asmName) = SourceProjectIndexer.ParseCsproj(csprojPath);
         var packageId = pkgId ?? asmName ?? Path.GetFileNameWithoutExtension(csprojPath);
         // The compilation needs a name, so it falls back to the same id used for indexing.
         asmName ??= packageId;
         var projDir = Path.GetDirectoryName(Path.GetFullPath(csprojPath))!;
-        var assemblyPath = Path.Combine(projDir, "obj", "project.assets.json");
+        var assetsPath = Path.Combine(projDir, "obj", "project.assets.json");
         // Searches every subdirectory, so .cs files of nested folders are compiled together with
         // the project.
         var sourceFiles = Directory.GetFiles(projDir, "*.cs", SearchOption.AllDirectories)
@@ -183,18 +183,18 @@ public class SymbolExtractor
             .ToList();
         // Get references from assets
         var references = new List<MetadataReference>();
-        if (File.Exists(assemblyPath))
+        if (File.Exists(assetsPath))
         {
             // A malformed assets file is reported, and the sources are compiled without its
             // references.
             AssetsJsonParser.ParseResult? assets = null;
             try
             {
-                assets = AssetsJsonParser.ParseWithDiagnostics(assemblyPath);
+                assets = AssetsJsonParser.ParseWithDiagnostics(assetsPath);
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Failed to parse project.assets.json at {Path}", assemblyPath);
+                _logger.LogError(ex, "Failed to parse project.assets.json at {Path}", assetsPath);
                 errors.Add($"Failed to parse assets.json for source references: {ex.Message}");
             }
             foreach (var package in assets?.Packages ?? [])
