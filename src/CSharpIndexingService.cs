@@ -171,7 +171,7 @@ public class CSharpIndexingService : INotifyPropertyChanged, IDisposable
 
     private readonly ProjectIndexer _indexer;
     private readonly GitRepoDetector _repoDetector;
-    private readonly Microsoft.Extensions.Logging.ILogger<CSharpIndexingService> _logger;
+    private readonly ILogger<CSharpIndexingService> _logger;
     private readonly TimeSpan _debounceDelay;
 
     private bool _isIndexing;
@@ -222,7 +222,7 @@ public class CSharpIndexingService : INotifyPropertyChanged, IDisposable
     public CSharpIndexingService(
         ProjectIndexer indexer,
         SymbolIndexDb db,
-        Microsoft.Extensions.Logging.ILogger<CSharpIndexingService>? logger = null,
+        ILogger<CSharpIndexingService>? logger = null,
         TimeSpan? debounceDelay = null)
     {
         _indexer = indexer;
